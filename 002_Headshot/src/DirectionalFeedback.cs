@@ -27,13 +27,13 @@ namespace Headshot
 
         /// <summary>
         /// These clips are indexed by (int)Feedback, so their order must follow the enum values for
-        /// RIGHT, LEFT, DOWN, UP and CENTER.
+        /// LEFT, RIGHT, UP, DOWN and CENTER.
         /// </summary>
         readonly string[] directionFiles = { 
-            "sounds/right2.wav", 
             "sounds/left2.wav", 
-            "sounds/down2.wav", 
+            "sounds/right2.wav", 
             "sounds/up2.wav", 
+            "sounds/down2.wav", 
             "sounds/perfect2.wav" };
         readonly string[] cantSeeFiles = {
             "sounds/cantsee.wav", 

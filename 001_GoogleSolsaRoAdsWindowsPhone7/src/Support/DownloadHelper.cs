@@ -79,11 +79,12 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.Support
                         _Headers[HeaderName] = Response.Headers[HeaderName];
                     }
 
-                    // Process Redirect
-                    if ((int)Response.StatusCode >= 300 && (int)Response.StatusCode < 400)
+                    // Process Redirect: while hops remain, the next hop takes over and this
+                    // response does not reach the handler; with none left it is the final one.
+                    if ((int)Response.StatusCode >= 300 && (int)Response.StatusCode < 400 && _DepthRemaining > 0)
                     {
                         (new DownloadHelper(Response.Headers["Location"], _Handler, _Headers, _DepthRemaining - 1)).Run();
-                        if (_DepthRemaining <= 0) return;
+                        return;
                     }
 
                     // Invoke Handler

@@ -54,8 +54,8 @@ namespace Headshot.FaceDetection
 			}
 			Utils.GrayToARGB(_pixelDataDownsampled, ref _pixelDataDownsampledInt);
 
-			// multipleFaces is not passed on here; this path always asks the detector with false.
-			List<FaceDetectionWinPhone.Rectangle> faces = m_detector.getFaces(_pixelDataDownsampledInt, w / _downSampleFactor, h / _downSampleFactor, 2.0f, 1.25f, 0.1f, 1, false, false);
+			// multipleFaces is passed on, as FindFaces does.
+			List<FaceDetectionWinPhone.Rectangle> faces = m_detector.getFaces(_pixelDataDownsampledInt, w / _downSampleFactor, h / _downSampleFactor, 2.0f, 1.25f, 0.1f, 1, false, multipleFaces);
 			if (faces.Count > 0)
 			{
 				_prevRecognizedFaces = faces;
