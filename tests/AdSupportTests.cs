@@ -7,6 +7,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Windows;
+using System.Xml.Linq;
 using Google.SolsaRo.Ads.WindowsPhone7.Support;
 using Google.SolsaRo.Ads.WindowsPhone7.WPF;
 using Xunit;
@@ -60,6 +61,23 @@ namespace HereTier.Tests
 				Assert.Equal("script 3", ResourceManager.GetResource("test.script").ToString());
 				Assert.Null(Set("test.absent", new Uri(server.Root + "missing"), hour));
 			}
+		}
+
+		[Fact]
+		public void EveryEmbeddedNameTheCodeLoadsIsThere()
+		{
+			foreach (var name in new[] { "engine.initial.scriptbed", "engine.initial.test-banner", "engine.initial.test-help",
+				"browser.meta.toolbar", "browser.html.toolbar", "browser.html.contextmenu", "browser.images.winmo7_menu_small.png" })
+				Assert.True(ResourceManager.GetResource(name) != null, name + " is missing");
+			Assert.Contains("{0}", ResourceManager.GetResource("engine.initial.test-banner").ToString());
+
+			var toolbar = XDocument.Parse(ResourceManager.GetResource("browser.meta.toolbar").ToString()).Root;
+			var icons = toolbar.Elements("primary").Select(e => (string)e.Attribute("icon")).ToList();
+			Assert.NotEmpty(icons);
+			foreach (var icon in icons)
+				Assert.True(ResourceManager.GetResource(icon) != null, icon + " is missing");
+			var states = toolbar.Elements().Select(e => (string)e.Attribute("state"));
+			Assert.Subset(new HashSet<string>(states), new HashSet<string> { "back", "forward", "reload", "stop" });
 		}
 
 		public void Dispose()

@@ -727,6 +727,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                 {
                     string html = ResourceManager.GetResource("engine.initial.test-banner").ToString();
                     this.LoadDisplay(this._CurrentWorkflow, html.Replace("{0}", Helper.GetDeviceUniqueID()));
+                    this.ShowControl(this._CurrentWorkflow);
                     Diagnostics.Report(new int?(this._Instance), "Ad Control Loaded in Test Mode, Device ID: {0}", new object[] { Helper.GetDeviceUniqueID() });
                 }
                 else

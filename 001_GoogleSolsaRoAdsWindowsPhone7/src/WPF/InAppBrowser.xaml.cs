@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Xml;
 using System.Windows;
 using System.Windows.Controls;
@@ -235,6 +236,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                                 if(AbsoluteUrl.StartsWith("/")) AbsoluteUrl = new Uri(_CurrentPage).GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped) + AbsoluteUrl;
 
                                 AdShouldBeShown = false;
+                                StatisticsCache.LandingPageBreakout = DateTime.Now;
                                 Browser.Visibility = Visibility.Collapsed;
                                 new WebBrowserTask() { URL = HttpUtility.UrlEncode(AbsoluteUrl) }.Show();
                                 break;
