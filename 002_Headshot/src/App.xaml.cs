@@ -97,10 +97,12 @@ namespace Headshot
 
 		private void DoAppInitialization()
 		{
-			// Order matters: the license comes first, then the review check on the old count, then
-			// the one-time notice, and the increment comes last.
+			// Order matters: the license comes first, then the review check (and, in the free build,
+			// the get-rid-of-ads prompt) on the old count, then the one-time notice, and the
+			// increment comes last.
 			CheckLicense();
 			ReviewPopup();
+			if (IS_FREE) GetRidOfAdsPopup();
 			if (!AppInfoManagement.GetInstance().AppInfo.V3UpdateShown)
 			{
 				MessageBox.Show("感谢下载最新的 headshot! 这是个重大更新:                                         \n\n1.增加多脸孔模式以便拍摄多人照片。                                                       \n\n2.更多反馈能使我们的程序更好用，目前 headshot 支持自动拍照，不再需要您手动点击拍照按钮。                                                                                     \n\n3.修复了一些可能造成崩溃的BUG。                                                       \n\n若您喜欢此版更新请去商城给我们评价以示支持!                                        ", 
