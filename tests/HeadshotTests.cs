@@ -74,10 +74,13 @@ namespace HereTier.Tests
 		[Fact]
 		public void FaceOffTheSightGetsItsDirectionAfterTheInterval()
 		{
+			// Frames keep coming, as from the camera; they do not push the cue back.
 			var started = DateTime.Now;
-			_feedback.FaceRecognitionFeedback(0, -120, 120, PageOrientation.Landscape);
-			Assert.Equal(Feedback.UP, NextCue(3000));
-			Assert.InRange((DateTime.Now - started).TotalMilliseconds, 900, 3000);
+			Feedback cue;
+			do _feedback.FaceRecognitionFeedback(0, -120, 120, PageOrientation.Landscape);
+			while (!_cues.TryTake(out cue, 100) && (DateTime.Now - started).TotalSeconds < 3);
+			Assert.Equal(Feedback.UP, cue);
+			Assert.InRange((DateTime.Now - started).TotalMilliseconds, 900, 2000);
 
 			// LandscapeRight frames are mirrored, so a face to the left is told to go the other way.
 			_feedback.FaceRecognitionFeedback(-100, 10, 100.5, PageOrientation.LandscapeRight);

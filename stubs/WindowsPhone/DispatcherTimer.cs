@@ -1,6 +1,7 @@
 // Stand-in for the Windows Phone platform's System.Windows.Threading.DispatcherTimer, used only by the
 // here-tier build in tests/. A real timer: while enabled, Tick is raised every Interval, on a pool
-// thread, since there is no UI dispatcher here.
+// thread, since there is no UI dispatcher here. A new Interval counts from the next Start or Tick:
+// setting it does not push back a Tick that is due.
 using System;
 using System.Threading;
 
@@ -23,14 +24,7 @@ namespace System.Windows.Threading
 		public TimeSpan Interval
 		{
 			get { return _interval; }
-			set
-			{
-				lock (_lock)
-				{
-					_interval = value;
-					if (IsEnabled) Schedule();
-				}
-			}
+			set { _interval = value; }
 		}
 
 		public bool IsEnabled { get; private set; }
@@ -72,7 +66,7 @@ namespace System.Windows.Threading
 			if (handler != null) handler(this, EventArgs.Empty);
 			lock (_lock)
 			{
-				// A Start, Stop or new Interval during the handler has already scheduled anew.
+				// A Start or Stop during the handler has already scheduled anew.
 				if (IsEnabled && generation == _generation) Schedule();
 			}
 		}
