@@ -60,6 +60,8 @@ namespace HereTier.Tests
 				Assert.Equal("script 3", Set("test.script", new Uri(server.Root + "missing"), hour).ToString());
 				Assert.Equal("script 3", ResourceManager.GetResource("test.script").ToString());
 				Assert.Null(Set("test.absent", new Uri(server.Root + "missing"), hour));
+				// So does a location that gives no answer at all.
+				Assert.Equal("script 3", Set("test.script", new Uri(LocalServer.Refusing()), hour).ToString());
 			}
 		}
 
@@ -126,6 +128,19 @@ namespace HereTier.Tests
 				Assert.Equal("2", call.Item2["X-Second"]);
 				Assert.Equal("60", call.Item2["X-Afma-Refresh-Rate"]);
 			}
+		}
+
+		[Fact]
+		public void RefusedConnectionReachesHandlerWithoutResponseAndFreesBlockingCaller()
+		{
+			var handled = new ManualResetEventSlim();
+			HttpWebResponse seen = null;
+			var download = System.Threading.Tasks.Task.Run(() =>
+				DownloadHelper.DownloadUrl(LocalServer.Refusing(), true, response => { seen = response; handled.Set(); }));
+
+			Assert.True(download.Wait(TimeSpan.FromSeconds(10)), "the blocking caller did not resume");
+			Assert.True(handled.Wait(TimeSpan.FromSeconds(1)));
+			Assert.Null(seen);
 		}
 
 		[Fact]

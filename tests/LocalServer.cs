@@ -28,11 +28,7 @@ namespace HereTier.Tests
 		public LocalServer(Func<string, Reply> route)
 		{
 			_route = route;
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			Root = "http://127.0.0.1:" + port + "/";
+			Root = Refusing();
 			_listener.Prefixes.Add(Root);
 			_listener.Start();
 			Task.Run(Serve);
@@ -55,6 +51,16 @@ namespace HereTier.Tests
 				context.Response.OutputStream.Write(body, 0, body.Length);
 				context.Response.Close();
 			}
+		}
+
+		/// <summary>A root on 127.0.0.1 at a port that was free a moment ago, so nothing answers there.</summary>
+		public static string Refusing()
+		{
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			return "http://127.0.0.1:" + port + "/";
 		}
 
 		public int HitsOf(string path)

@@ -66,6 +66,14 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.Support
                     Response = (HttpWebResponse)Ex.Response;
                 }
 
+                // With no HTTP response at all (no network, refused, timed out) the handler gets
+                // null, so it still learns of the failure and a blocking caller resumes.
+                if (Response == null)
+                {
+                    if (_Handler != null) _Handler(null, _Headers);
+                    return;
+                }
+
                 try
                 {
                     // Process Response
@@ -125,11 +133,12 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.Support
                 // The event is set before the handler runs, so a blocking caller may resume while
                 // the handler is still running.
                 ResponseComplete.Set();
+                if (!block) ResponseComplete.Close();
                 if (handler != null) handler(response, headers);
             }, null, 10).Run)).Start();
 
-            // Wait for Response
-            if (block) ResponseComplete.WaitOne();
+            // Wait for Response; the side that uses the event last closes it.
+            if (block) { ResponseComplete.WaitOne(); ResponseComplete.Close(); }
         }
     }
 }

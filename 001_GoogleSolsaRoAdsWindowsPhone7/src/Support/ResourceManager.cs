@@ -96,11 +96,14 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.Support
 
         internal static void RemoveResource(string name)
         {
-            // Not taken under the lock and does not rewrite the cache file, so the entry returns
-            // on the next start if it was persisted.
-            if (_Resources.ContainsKey(name))
+            // Does not rewrite the cache file, so the entry returns on the next start if it was
+            // persisted.
+            lock (_ResourceLock)
             {
-                _Resources.Remove(name);
+                if (_Resources.ContainsKey(name))
+                {
+                    _Resources.Remove(name);
+                }
             }
         }
 
@@ -131,9 +134,9 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.Support
             {
                 lock (_ResourceLock)
                 {
-                    // On any non-200 status the previous copy, if any, is handed to the callback,
-                    // so a failed refresh keeps serving stale content.
-                    if ((int) response.StatusCode != 200)
+                    // With no response or any non-200 status the previous copy, if any, is handed
+                    // to the callback, so a failed refresh keeps serving stale content.
+                    if (response == null || (int) response.StatusCode != 200)
                     {
                         if (callback != null)
                         {

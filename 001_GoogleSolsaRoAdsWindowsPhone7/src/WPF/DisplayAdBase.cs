@@ -573,13 +573,20 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                     if (html.StartsWith("<!-- XAML -->"))
                     {
                         base.Dispatcher.BeginInvoke(delegate {
-                            FrameworkElement element = (FrameworkElement) XamlReader.Load(html.Substring("<!-- XAML -->".Length).Replace("Google.SolsaRo.WindowsPhone7", "Google.SolsaRo.Ads.WindowsPhone7"));
-                            this.RunScripts(source, true, ResourceManager.GetResource("engine.logic.script").ToString(), new string[0]);
-                            this.RunScripts(source, true, "AFMA_NotifyCallback(notify);", new string[0]);
-                            this.BindXamlEvents(element);
-                            this.ShowControl(source);
-                            this.XamlDisplayControl.Children.Clear();
-                            this.XamlDisplayControl.Children.Add(element);
+                            try
+                            {
+                                FrameworkElement element = (FrameworkElement) XamlReader.Load(html.Substring("<!-- XAML -->".Length).Replace("Google.SolsaRo.WindowsPhone7", "Google.SolsaRo.Ads.WindowsPhone7"));
+                                this.RunScripts(source, true, ResourceManager.GetResource("engine.logic.script").ToString(), new string[0]);
+                                this.RunScripts(source, true, "AFMA_NotifyCallback(notify);", new string[0]);
+                                this.BindXamlEvents(element);
+                                this.ShowControl(source);
+                                this.XamlDisplayControl.Children.Clear();
+                                this.XamlDisplayControl.Children.Add(element);
+                            }
+                            catch (Exception)
+                            {
+                                this.Disable(source);
+                            }
                         });
                     }
                     else
@@ -683,8 +690,8 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
         {
             if (source == this._CurrentWorkflow)
             {
-                this.AdAvailable = false;
                 base.Dispatcher.BeginInvoke(delegate {
+                    this.AdAvailable = false;
                     this.HtmlDisplayControl.Visibility = Visibility.Collapsed;
                     this.XamlDisplayControl.Visibility = Visibility.Collapsed;
                 });
@@ -890,7 +897,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                 string device = Helper.GetDeviceName();
                 string orientation = (this.Orientation == PageOrientation.Portrait) ? "p" : ((this.Orientation == PageOrientation.Landscape) ? "l" : null);
                 string json = ConvertObjectToJson(new { 
-                    format = format, kw = strArray, session_mediation_type = mediationType, slotname = adUnitID, test = testMode, isu = isEmulator, ad_rect = adrect, js = ad_sdk_version, app_name = ad_info, isu_sha1 = deviceUniqueID, net_type = net_type, device = device, orientation = orientation, extensions = 1, w = this.Height, h = this.Width, utc_offset = TimeZoneInfo.Local.BaseUtcOffset.TotalHours,
+                    format = format, kw = strArray, session_mediation_type = mediationType, slotname = adUnitID, test = testMode, isu = isEmulator, ad_rect = adrect, js = ad_sdk_version, app_name = ad_info, isu_sha1 = deviceUniqueID, net_type = net_type, device = device, orientation = orientation, extensions = 1, w = this.Width, h = this.Height, utc_offset = TimeZoneInfo.Local.BaseUtcOffset.TotalHours,
                     hl = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName, u_gps = this.GpsLocation.HasValue ? new { u_lat = this.GpsLocation.Value.Latitude, u_lon = this.GpsLocation.Value.Longitude, u_gttff = this.GpsLocation.Value.Accuracy } : null, u_loc = this.LocationDescription, 
                     uule = this.EncryptPotentiallyIdentifiableInformation(), u_gender = (int) this.Gender, u_birthday = this.Birthday.HasValue ? string.Format("{0:yyyyMMdd}", this.Birthday) : null, 
                     timing_request_latency = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorRequestLatency, timing_click_latency = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorClickLatency, timing_click_string = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorClickString, timing_preclick_latency = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorPreClickLatency, timing_click_redirect_latency = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorClickRedirectLatency, 
@@ -908,7 +915,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                     str2 = null;
                     long num = (int) (this.GpsLocation.Value.Latitude * 10000000.0);
                     long num2 = (int) (this.GpsLocation.Value.Longitude * 10000000.0);
-                    long num3 = (int) ((this.GpsLocation.Value.Accuracy.HasValue ? ((double?) (((double) this.GpsLocation.Value.Accuracy) * 1000.0)) : null).Value);
+                    long num3 = (int) ((this.GpsLocation.Value.Accuracy.HasValue ? ((double?) (((double) this.GpsLocation.Value.Accuracy) * 1000.0)) : null).GetValueOrDefault());
                     str2 = string.Format("role: 6 producer: 24 historical_role: 1 historical_producer: 12 timestamp: {0} latlng <latitude_e7: {1} longitude_e7: {2}> radius: {3}", new object[] { DateTime.Now.Ticks, num, num2, num3 });
                 }
                 else
@@ -947,15 +954,15 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                     if (f.Value is string[])
                     {
                         string[] strArray = (string[])f.Value;
-                        return string.Format("{0}:[{1}]", f.Name, string.Join(",", strArray.Select<string, string>(v => ("\"" + v + "\"")).ToArray<string>()));
+                        return string.Format("{0}:[{1}]", f.Name, string.Join(",", strArray.Select<string, string>(v => ("\"" + v.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")).ToArray<string>()));
                     }
                     if (f.Value is string)
                     {
-                        return string.Format("{0}:\"{1}\"", f.Name, f.Value);
+                        return string.Format("{0}:\"{1}\"", f.Name, ((string) f.Value).Replace("\\", "\\\\").Replace("\"", "\\\""));
                     }
                     if (!(f.Value is TimeSpan || f.Value is TimeSpan?))
                     {
-                        return ((f.Value.GetType().GetCustomAttributes(typeof(CompilerGeneratedAttribute), true).Length > 0) ? string.Format("{0}:{1}", f.Name, ConvertObjectToJson(f.Value, null)) : string.Format("{0}:{1}", f.Name, f.Value));
+                        return ((f.Value.GetType().GetCustomAttributes(typeof(CompilerGeneratedAttribute), true).Length > 0) ? string.Format("{0}:{1}", f.Name, ConvertObjectToJson(f.Value, null)) : string.Format(CultureInfo.InvariantCulture, "{0}:{1}", f.Name, f.Value));
                     }
                     return string.Format("{0}:{1}", f.Name, (int) ((TimeSpan) f.Value).TotalMilliseconds);
                 }).ToArray<string>()) + "}");
@@ -1022,7 +1029,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                                     Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorClickString = dictionary["ai"];
                                 }
                                 DownloadHelper.DownloadUrl(this._BaseUrl, false, delegate (System.Net.HttpWebResponse Response, Dictionary<string, string> Headers) {
-                                    if (Response.StatusCode == HttpStatusCode.OK)
+                                    if (Response != null && Response.StatusCode == HttpStatusCode.OK)
                                     {
                                         byte[] buffer = new byte[0x1000];
                                         Stream stream = new MemoryStream();

@@ -494,7 +494,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
         {
           ActionArea.Visibility = System.Windows.Visibility.Visible;
         }
-        // The start height and origin are the base for the absolute height computed in each delta.
+        // The start height is the base for the absolute height computed in each delta.
         _DragStartSize = ActionArea.Height;
         _DragStart = e.ManipulationOrigin.Y;
         _TotalManipulation = 0;
@@ -514,8 +514,8 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
         // test.
         _TotalManipulation += Math.Abs(e.DeltaManipulation.Translation.Y);
         // Dragging up gives a negative translation and a taller area, clamped between 0 and the
-        // open height; for example start 0, origin 30 and translation -50 give 80.
-        ActionArea.Height = Math.Min(Math.Max(_DragStartSize + _DragStart - e.CumulativeManipulation.Translation.Y, 0), TargetSize);
+        // open height; for example start 0 and translation -50 give 50.
+        ActionArea.Height = Math.Min(Math.Max(_DragStartSize - e.CumulativeManipulation.Translation.Y, 0), TargetSize);
       }
     }
 
@@ -553,7 +553,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
           return;
         }
         // Or guess from the position
-        double Position = _DragStartSize + _DragStart - e.TotalManipulation.Translation.Y;
+        double Position = _DragStartSize - e.TotalManipulation.Translation.Y;
         // A slow release settles on the nearer state, with half of the opened height as the
         // threshold.
         if (Position < TargetSize / 2)

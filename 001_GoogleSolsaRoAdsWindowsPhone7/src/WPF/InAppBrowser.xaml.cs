@@ -27,6 +27,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
         private static bool AdShouldBeShown = false;
         private string _CurrentPage;
         private bool _ContextMenuOpen = false;
+        private bool _PageBuilt = false;
 
         internal static void ShowInAppBrowser(NavigationService nav, string url, ToolbarType mode)
         {
@@ -58,8 +59,11 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
             {
                 NavigationService.GoBack();
             }
-            else
+            // Loaded fires again when the user comes back from a task that the page started; the
+            // page is built and navigated only the first time.
+            else if(!_PageBuilt)
             {
+                _PageBuilt = true;
                 NavigationService.Navigating += new NavigatingCancelEventHandler((a, c) => StatisticsCache.LandingPageDismiss = DateTime.Now);
                 var Query = NavigationService.CurrentSource.OriginalString.Substring(NavigationService.CurrentSource.OriginalString.IndexOf('?') + 1).Split('&').Where(a => a.Length > 0);
                 var QueryUrl = Query.ToDictionary(a => Uri.UnescapeDataString((a.Contains('=')) ? a.Substring(0, a.IndexOf('=')) : a), a => (a.Contains('=')) ? Uri.UnescapeDataString(a.Substring(a.IndexOf('=') + 1)) : null);
