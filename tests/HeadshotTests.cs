@@ -85,6 +85,8 @@ namespace HereTier.Tests
 			// LandscapeRight frames are mirrored, so a face to the left is told to go the other way.
 			_feedback.FaceRecognitionFeedback(-100, 10, 100.5, PageOrientation.LandscapeRight);
 			Assert.Equal(Feedback.LEFT, NextCue(3000));
+			// The next frame, still centred, keeps the pending cue.
+			_feedback.FaceRecognitionFeedback(30, 20, 36, PageOrientation.Landscape);
 			_feedback.FaceRecognitionFeedback(30, 20, 36, PageOrientation.Landscape);
 			Assert.Equal(Feedback.CENTER, NextCue(1000));
 		}

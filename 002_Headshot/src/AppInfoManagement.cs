@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Xml.Serialization;
@@ -37,8 +38,16 @@ namespace Headshot
 			{
 				var stream = m_isostore.OpenFile(m_filename, FileMode.Open);
 				var serializer = new XmlSerializer(typeof (AppInfo));
-				// If the file holds something other than an AppInfo, "as" leaves _appInfo null.
-				_appInfo = serializer.Deserialize(stream) as AppInfo;
+				// If the file holds something other than an AppInfo, "as" leaves _appInfo null. A
+				// damaged file that can't be read starts a new AppInfo.
+				try
+				{
+					_appInfo = serializer.Deserialize(stream) as AppInfo;
+				}
+				catch (InvalidOperationException)
+				{
+					_appInfo = new AppInfo();
+				}
 				stream.Close();
 				stream.Dispose();
 			}
@@ -74,8 +83,8 @@ namespace Headshot
 
 		public void HelpPageShown()
 		{
-			// Not saved here. The count reaches disk only at the next AppOpened or V3Shown save.
 			AppInfo.HelpPageShown++;
+			SaveData();
 		}
 
         public int TimesHelpPageShown()

@@ -58,17 +58,17 @@ namespace Headshot
             _directionSounds = new SoundEffect[directionFiles.Length];
             for (int i = 0; i < directionFiles.Length; i++)
             {
-                Stream stream = TitleContainer.OpenStream(directionFiles[i]);
-                DirectionSounds[i] = SoundEffect.FromStream(stream);
+                using (Stream stream = TitleContainer.OpenStream(directionFiles[i]))
+                    DirectionSounds[i] = SoundEffect.FromStream(stream);
             }
             _cantSeeSounds = new SoundEffect[cantSeeFiles.Length];
             for (var i = 0; i < cantSeeFiles.Length; i++)
             {
-                var stream = TitleContainer.OpenStream(cantSeeFiles[i]);
-                _cantSeeSounds[i] = SoundEffect.FromStream(stream);
+                using (var stream = TitleContainer.OpenStream(cantSeeFiles[i]))
+                    _cantSeeSounds[i] = SoundEffect.FromStream(stream);
             }
+            using (Stream stream = TitleContainer.OpenStream(thereYouAreFile))
             {
-                Stream stream = TitleContainer.OpenStream(thereYouAreFile);
                 _thereYouAreSound = SoundEffect.FromStream(stream);
             }
             _canSayThereYouAre = false;
@@ -182,8 +182,10 @@ namespace Headshot
 
                 _currentFeedback = Feedback.CANTSEE;
             }
-            else if (distance <= MIN_DISTANCE && _currentFeedback != Feedback.CENTER)
+            else if (distance <= MIN_DISTANCE)
             {
+                // A CENTER cue already pending or spoken is kept, not restarted or overwritten.
+                if (_currentFeedback == Feedback.CENTER) return;
                 _currentFeedback = Feedback.CENTER;
                 _audioFeedbackTimer.Interval = TimeSpan.FromMilliseconds(50);
                 _audioFeedbackTimer.Stop();

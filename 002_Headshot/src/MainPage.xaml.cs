@@ -78,6 +78,8 @@ namespace Headshot
                 cameraViewer.NewCameraFrame += NewCameraFrame;
             }
 
+            // The feedback is shared, so the handler from an earlier visit is taken off first.
+            _directionalFeedback.DirectionalFeedbackComplete -= DirectionalFeedbackComplete;
             _directionalFeedback.DirectionalFeedbackComplete += DirectionalFeedbackComplete;
             cameraViewer.StartPumpingFrames();
             cameraViewer.PhotoOnPress = true;
@@ -253,8 +255,10 @@ namespace Headshot
                                        faceRecognitionCanvas.ActualHeight;
 
                 faceRectangle.RenderTransform = renderingTransform;
-                faceRectangle.Width = faceRegion.Width * _downSampleFactor;
-                faceRectangle.Height = faceRegion.Height * _downSampleFactor;
+                faceRectangle.Width = faceRegion.Width * _downSampleFactor / cameraWidth *
+                                      faceRecognitionCanvas.ActualWidth;
+                faceRectangle.Height = faceRegion.Height * _downSampleFactor / cameraHeight *
+                                       faceRecognitionCanvas.ActualHeight;
                 faceRectangle.Stroke = new SolidColorBrush(Colors.Red);
 
                 faceRecognitionCanvas.Children.Add(faceRectangle);
@@ -438,6 +442,8 @@ namespace Headshot
         private void btnFlash_Click(object sender, EventArgs e)
         {
             btnFlash = sender as ApplicationBarIconButton;
+            // Until the camera has initialised there is no flash to cycle.
+            if (_camera == null) return;
             switch (_camera.FlashMode)
             {
                 case FlashMode.Auto:

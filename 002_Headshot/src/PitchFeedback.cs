@@ -26,8 +26,8 @@ namespace Headshot
 
 		public PitchFeedback()
 		{
-			Stream str = TitleContainer.OpenStream(m_beepFile);
-			m_beep = SoundEffect.FromStream(str);
+			using (Stream str = TitleContainer.OpenStream(m_beepFile))
+				m_beep = SoundEffect.FromStream(str);
 		}
 
 		protected override void audioFeedback()
