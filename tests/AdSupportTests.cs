@@ -135,10 +135,12 @@ namespace HereTier.Tests
 		{
 			var handled = new ManualResetEventSlim();
 			HttpWebResponse seen = null;
-			var download = System.Threading.Tasks.Task.Run(() =>
+			var download = new Thread(() =>
 				DownloadHelper.DownloadUrl(LocalServer.Refusing(), true, response => { seen = response; handled.Set(); }));
+			download.IsBackground = true;
+			download.Start();
 
-			Assert.True(download.Wait(TimeSpan.FromSeconds(10)), "the blocking caller did not resume");
+			Assert.True(download.Join(TimeSpan.FromSeconds(10)), "the blocking caller did not resume");
 			Assert.True(handled.Wait(TimeSpan.FromSeconds(1)));
 			Assert.Null(seen);
 		}

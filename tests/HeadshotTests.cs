@@ -89,6 +89,9 @@ namespace HereTier.Tests
 			_feedback.FaceRecognitionFeedback(30, 20, 36, PageOrientation.Landscape);
 			_feedback.FaceRecognitionFeedback(30, 20, 36, PageOrientation.Landscape);
 			Assert.Equal(Feedback.CENTER, NextCue(1000));
+			// Once spoken, a face centred again (the next photo) is told so again.
+			_feedback.FaceRecognitionFeedback(30, 20, 36, PageOrientation.Landscape);
+			Assert.Equal(Feedback.CENTER, NextCue(1000));
 		}
 
 		[Fact]

@@ -184,8 +184,8 @@ namespace Headshot
             }
             else if (distance <= MIN_DISTANCE)
             {
-                // A CENTER cue already pending or spoken is kept, not restarted or overwritten.
-                if (_currentFeedback == Feedback.CENTER) return;
+                // A CENTER cue still pending is kept, not restarted or overwritten.
+                if (_currentFeedback == Feedback.CENTER && _audioFeedbackTimer.IsEnabled) return;
                 _currentFeedback = Feedback.CENTER;
                 _audioFeedbackTimer.Interval = TimeSpan.FromMilliseconds(50);
                 _audioFeedbackTimer.Stop();
