@@ -115,7 +115,7 @@ namespace HereTier.Tests
 				switch (path)
 				{
 					case "/first": return new LocalServer.Reply { Status = 302, Headers = new[] { "Location", server.Root + "second", "X-First", "1" } };
-					case "/second": return new LocalServer.Reply { Status = 301, Headers = new[] { "Location", server.Root + "last", "X-Second", "2" } };
+					case "/second": return new LocalServer.Reply { Status = 301, Headers = new[] { "Location", "last", "X-Second", "2" } };
 					default: return new LocalServer.Reply { Body = "ad", Headers = new[] { "X-Afma-Refresh-Rate", "60" } };
 				}
 			}))

@@ -88,10 +88,11 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.Support
                     }
 
                     // Process Redirect: while hops remain, the next hop takes over and this
-                    // response does not reach the handler; with none left it is the final one.
+                    // response does not reach the handler; with none left it is the final one. A
+                    // relative Location is taken against this hop's URL.
                     if ((int)Response.StatusCode >= 300 && (int)Response.StatusCode < 400 && _DepthRemaining > 0)
                     {
-                        (new DownloadHelper(Response.Headers["Location"], _Handler, _Headers, _DepthRemaining - 1)).Run();
+                        (new DownloadHelper(new Uri(new Uri(_Url), Response.Headers["Location"]).ToString(), _Handler, _Headers, _DepthRemaining - 1)).Run();
                         return;
                     }
 
