@@ -61,7 +61,7 @@ namespace HereTier.Tests
 				Assert.Equal("script 3", ResourceManager.GetResource("test.script").ToString());
 				Assert.Null(Set("test.absent", new Uri(server.Root + "missing"), hour));
 				// So does a location that gives no answer at all.
-				Assert.Equal("script 3", Set("test.script", new Uri(LocalServer.Refusing()), hour).ToString());
+				Assert.Equal("script 3", Set("test.script", new Uri(LocalServer.FreeRoot()), hour).ToString());
 			}
 		}
 
@@ -136,7 +136,7 @@ namespace HereTier.Tests
 			var handled = new ManualResetEventSlim();
 			HttpWebResponse seen = null;
 			var download = new Thread(() =>
-				DownloadHelper.DownloadUrl(LocalServer.Refusing(), true, response => { seen = response; handled.Set(); }));
+				DownloadHelper.DownloadUrl(LocalServer.FreeRoot(), true, response => { seen = response; handled.Set(); }));
 			download.IsBackground = true;
 			download.Start();
 

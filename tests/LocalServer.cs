@@ -28,7 +28,7 @@ namespace HereTier.Tests
 		public LocalServer(Func<string, Reply> route)
 		{
 			_route = route;
-			Root = Refusing();
+			Root = FreeRoot();
 			_listener.Prefixes.Add(Root);
 			_listener.Start();
 			Task.Run(Serve);
@@ -53,8 +53,11 @@ namespace HereTier.Tests
 			}
 		}
 
-		/// <summary>A root on 127.0.0.1 at a port that was free a moment ago, so nothing answers there.</summary>
-		public static string Refusing()
+		/// <summary>
+		/// A root on 127.0.0.1 at a port that was free a moment ago: a server listens there, and
+		/// where a test starts none, nothing answers.
+		/// </summary>
+		public static string FreeRoot()
 		{
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();

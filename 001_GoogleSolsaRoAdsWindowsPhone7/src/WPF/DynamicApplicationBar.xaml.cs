@@ -467,10 +467,6 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
     }
 
     /// <summary>
-    /// The manipulation start.
-    /// </summary>
-    private double _DragStart;
-    /// <summary>
     /// The manipulation start size.
     /// </summary>
     private double _DragStartSize;
@@ -496,7 +492,6 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
         }
         // The start height is the base for the absolute height computed in each delta.
         _DragStartSize = ActionArea.Height;
-        _DragStart = e.ManipulationOrigin.Y;
         _TotalManipulation = 0;
       }
     }
