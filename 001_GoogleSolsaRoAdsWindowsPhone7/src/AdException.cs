@@ -18,9 +18,9 @@ namespace Google.SolsaRo.Ads.WindowsPhone7
     /// Initializes a new <see cref="AdException"/> instance.
     /// </summary>
     /// <param name="code">The code.</param>
-    /// <param name="exx">The exception.</param>
-    internal AdException(ErrorCode code, Exception exx)
-      : this(code, exx.Message)
+    /// <param name="exception">The exception.</param>
+    internal AdException(ErrorCode code, Exception exception)
+      : this(code, exception.Message)
     {
     }
 

@@ -30,7 +30,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.Support
     {
     }
     [Conditional("INTERNAL_TEST_BUILD")]
-    internal static void Debug(int? instance, System.Exception exx)
+    internal static void Debug(int? instance, System.Exception exception)
     {
     }
   }

@@ -196,11 +196,9 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.Support
                 {
                     using (var writer = new BinaryWriter(stream))
                     {
-                        var i = 0;
                         foreach (var v in
                             _Resources.Values.Where(v => v.Location != null))
                         {
-                            i++;
                             writer.Write(v.Name);
                             writer.Write(v.Value.Length);
                             writer.Write(v.Value);

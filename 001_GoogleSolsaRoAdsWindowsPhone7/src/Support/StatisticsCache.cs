@@ -145,21 +145,21 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.Support
                             using (var BinaryReader = new System.IO.BinaryReader(IsolatedStorageFileStream))
                             {
                                 _PriorClickString = BinaryReader.ReadString();
-                                long BRSTicks = BinaryReader.ReadInt64();
-                                long BALTicks = BinaryReader.ReadInt64();
-                                long BATTicks = BinaryReader.ReadInt64();
-                                long LRSTicks = BinaryReader.ReadInt64();
-                                long LALTicks = BinaryReader.ReadInt64();
-                                long LDTTicks = BinaryReader.ReadInt64();
-                                long LBRSTicks = BinaryReader.ReadInt64();
+                                long BannerAdRequestTicks = BinaryReader.ReadInt64();
+                                long BannerAdLoadedTicks = BinaryReader.ReadInt64();
+                                long BannerAdClickTicks = BinaryReader.ReadInt64();
+                                long LandingPageRedirectTicks = BinaryReader.ReadInt64();
+                                long LandingPageLoadedTicks = BinaryReader.ReadInt64();
+                                long LandingPageDismissTicks = BinaryReader.ReadInt64();
+                                long LandingPageBreakoutTicks = BinaryReader.ReadInt64();
                                 // Negative or zero ticks stay null.
-                                if (BRSTicks > 0) _BannerAdRequest = new DateTime(BRSTicks);
-                                if (BALTicks > 0) _BannerAdLoaded = new DateTime(BALTicks);
-                                if (BATTicks > 0) _BannerAdClick = new DateTime(BATTicks);
-                                if (LRSTicks > 0) _LandingPageRedirect = new DateTime(LRSTicks);
-                                if (LALTicks > 0) _LandingPageLoaded = new DateTime(LALTicks);
-                                if (LDTTicks > 0) _LandingPageDismiss = new DateTime(LDTTicks);
-                                if (LBRSTicks > 0) _LandingPageBreakout = new DateTime(LBRSTicks);
+                                if (BannerAdRequestTicks > 0) _BannerAdRequest = new DateTime(BannerAdRequestTicks);
+                                if (BannerAdLoadedTicks > 0) _BannerAdLoaded = new DateTime(BannerAdLoadedTicks);
+                                if (BannerAdClickTicks > 0) _BannerAdClick = new DateTime(BannerAdClickTicks);
+                                if (LandingPageRedirectTicks > 0) _LandingPageRedirect = new DateTime(LandingPageRedirectTicks);
+                                if (LandingPageLoadedTicks > 0) _LandingPageLoaded = new DateTime(LandingPageLoadedTicks);
+                                if (LandingPageDismissTicks > 0) _LandingPageDismiss = new DateTime(LandingPageDismissTicks);
+                                if (LandingPageBreakoutTicks > 0) _LandingPageBreakout = new DateTime(LandingPageBreakoutTicks);
                                 BinaryReader.Close();
                             }
                         }
