@@ -45,7 +45,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
         private Queue<PendingLogicCommands> _PendingLogic;
         private DispatcherTimer _RefreshTimer;
         private StringBuilder _XamlScript;
-        private static int _FakeAdIndex = new Random().Next(0, 0xf4240);
+        private static int _FakeAdIndex = new Random().Next(0, 1000000);
         private static readonly TimeSpan DEFAULT_CACHE_TIME = new TimeSpan(0, 1, 0);
         private static readonly TimeSpan MINIMUM_TIME_BETWEEN_AD_REQUESTS = new TimeSpan(0, 0, 30);
         public static readonly DependencyProperty AdAvailableProperty = DependencyProperty.Register("AdAvailable", typeof(bool), typeof(DisplayAdBase), null);
@@ -358,8 +358,8 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                 this.Keywords;
             set
             {
-                bool flag = this._Frozen;
-                if (!flag)
+                bool wasFrozen = this._Frozen;
+                if (!wasFrozen)
                 {
                     this.BeginUpdates();
                 }
@@ -371,7 +371,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                         this.Keywords.Add(str);
                     }
                 }
-                if (!flag)
+                if (!wasFrozen)
                 {
                     this.EndUpdates();
                 }
@@ -491,26 +491,19 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
         {
             if (e.Value == "gmsg://mobileads.google.com/initialized")
             {
-                object obj2;
-                Queue<PendingLogicCommands> queue2;
-                Monitor.Enter(obj2 = this._PendingLogicLock);
-                try
+                lock (this._PendingLogicLock)
                 {
-                    queue2 = this._PendingLogic;
+                    Queue<PendingLogicCommands> pending = this._PendingLogic;
                     this._PendingLogic = null;
-                    if (queue2 != null)
+                    if (pending != null)
                     {
-                        while (queue2.Count > 0)
+                        while (pending.Count > 0)
                         {
-                            PendingLogicCommands commands = queue2.Dequeue();
+                            PendingLogicCommands commands = pending.Dequeue();
                             this.RunScripts(commands.Workflow, commands.Eval, commands.Command, commands.Arguments);
                         }
                     }
                     this.TriggerNewAd(true);
-                }
-                finally
-                {
-                    Monitor.Exit(obj2);
                 }
             }
             else
@@ -532,9 +525,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
         {
             if (!this._Disabled && (source == this._CurrentWorkflow))
             {
-                object obj2;
-                Monitor.Enter(obj2 = this._PendingLogicLock);
-                try
+                lock (this._PendingLogicLock)
                 {
                     if (this._PendingLogic == null)
                     {
@@ -556,10 +547,6 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                     {
                         this._PendingLogic.Enqueue(new PendingLogicCommands { Workflow = source, Eval = eval, Command = script, Arguments = args });
                     }
-                }
-                finally
-                {
-                    Monitor.Exit(obj2);
                 }
             }
         }
@@ -735,7 +722,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                     string html = ResourceManager.GetResource("engine.initial.test-banner").ToString();
                     this.LoadDisplay(this._CurrentWorkflow, html.Replace("{0}", Helper.GetDeviceUniqueID()));
                     this.ShowControl(this._CurrentWorkflow);
-                    Diagnostics.Report(new int?(this._Instance), "Ad Control Loaded in Test Mode, Device ID: {0}", new object[] { Helper.GetDeviceUniqueID() });
+                    Diagnostics.Report(this._Instance, "Ad Control Loaded in Test Mode, Device ID: {0}", new object[] { Helper.GetDeviceUniqueID() });
                 }
                 else
                 {
@@ -757,7 +744,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
         {
             if (source == this._CurrentWorkflow)
             {
-                Diagnostics.Report(new int?(this._Instance), "Error - {0} ({1})", new object[] { exception.Message, exception.ErrorCode });
+                Diagnostics.Report(this._Instance, "Error - {0} ({1})", new object[] { exception.Message, exception.ErrorCode });
                 this.InvokeAdFailed(exception);
             }
         }
@@ -884,68 +871,64 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                 {
                 }
                 string format = this._AdBase.Format;
-                string[] strArray = this.Keywords.ToArray<string>();
+                string[] keywords = this.Keywords.ToArray<string>();
                 string mediationType = "broad";
                 string adUnitID = this.AdUnitID;
                 int? testMode = (this.TestMode != TestMode.Live) ? new int?(1) : null;
                 int? isEmulator = (Microsoft.Devices.Environment.DeviceType == DeviceType.Emulator) ? new int?(1) : null;
-                var adrect = new { x = 0, y = 0, width = 480, height = 0x4b };
+                var adrect = new { x = 0, y = 0, width = 480, height = 75 };
                 string ad_sdk_version = "afma-sdk-w-v" + string.Join(".", Assembly.GetExecutingAssembly().FullName.Split(new char[] { ',' })[1].Split(new char[] { '=' })[1].Split(new char[] { '.' }).Take<string>(2).ToArray<string>());
-                string ad_info = Application.Current.ToString();
+                string app_name = Application.Current.ToString();
                 string deviceUniqueID = Helper.GetDeviceUniqueID();
                 string net_type = (NetworkInterface.NetworkInterfaceType == NetworkInterfaceType.Wireless80211) ? "wi" : ((NetworkInterface.NetworkInterfaceType == NetworkInterfaceType.MobileBroadbandGsm) ? "ed" : ((NetworkInterface.NetworkInterfaceType == NetworkInterfaceType.MobileBroadbandCdma) ? "ed" : "ed"));
                 string device = Helper.GetDeviceName();
                 string orientation = (this.Orientation == PageOrientation.Portrait) ? "p" : ((this.Orientation == PageOrientation.Landscape) ? "l" : null);
                 string json = ConvertObjectToJson(new { 
-                    format = format, kw = strArray, session_mediation_type = mediationType, slotname = adUnitID, test = testMode, isu = isEmulator, ad_rect = adrect, js = ad_sdk_version, app_name = ad_info, isu_sha1 = deviceUniqueID, net_type = net_type, device = device, orientation = orientation, extensions = 1, w = this.Width, h = this.Height, utc_offset = TimeZoneInfo.Local.BaseUtcOffset.TotalHours,
+                    format = format, kw = keywords, session_mediation_type = mediationType, slotname = adUnitID, test = testMode, isu = isEmulator, ad_rect = adrect, js = ad_sdk_version, app_name = app_name, isu_sha1 = deviceUniqueID, net_type = net_type, device = device, orientation = orientation, extensions = 1, w = this.Width, h = this.Height, utc_offset = TimeZoneInfo.Local.BaseUtcOffset.TotalHours,
                     hl = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName, u_gps = this.GpsLocation.HasValue ? new { u_lat = this.GpsLocation.Value.Latitude, u_lon = this.GpsLocation.Value.Longitude, u_gttff = this.GpsLocation.Value.Accuracy } : null, u_loc = this.LocationDescription, 
                     uule = this.EncryptPotentiallyIdentifiableInformation(), u_gender = (int) this.Gender, u_birthday = this.Birthday.HasValue ? string.Format("{0:yyyyMMdd}", this.Birthday) : null, 
-                    timing_request_latency = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorRequestLatency, timing_click_latency = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorClickLatency, timing_click_string = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorClickString, timing_preclick_latency = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorPreClickLatency, timing_click_redirect_latency = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorClickRedirectLatency, 
-                    timing_landing_page_load = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorLandingPageLoad, timing_landing_page_duration = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorLandingPageDuration, timing_click_breakout = Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorClickBreakOut.HasValue ? 1 : 0
+                    timing_request_latency = StatisticsCache.PriorRequestLatency, timing_click_latency = StatisticsCache.PriorClickLatency, timing_click_string = StatisticsCache.PriorClickString, timing_preclick_latency = StatisticsCache.PriorPreClickLatency, timing_click_redirect_latency = StatisticsCache.PriorClickRedirectLatency, 
+                    timing_landing_page_load = StatisticsCache.PriorLandingPageLoad, timing_landing_page_duration = StatisticsCache.PriorLandingPageDuration, timing_click_breakout = StatisticsCache.PriorClickBreakOut.HasValue ? 1 : 0
                  }, this._AdditionalParameters);
                 return json;
             }
 
             private string EncryptPotentiallyIdentifiableInformation()
             {
-                string str2;
-                string str3;
+                string plainText;
                 if (this.GpsLocation.HasValue && ((Math.Abs(this.GpsLocation.Value.Latitude) > 1E-06) && (Math.Abs(this.GpsLocation.Value.Longitude) > 1E-06)))
                 {
-                    str2 = null;
-                    long num = (int) (this.GpsLocation.Value.Latitude * 10000000.0);
-                    long num2 = (int) (this.GpsLocation.Value.Longitude * 10000000.0);
-                    long num3 = (int) ((this.GpsLocation.Value.Accuracy.HasValue ? ((double?) (((double) this.GpsLocation.Value.Accuracy) * 1000.0)) : null).GetValueOrDefault());
-                    str2 = string.Format("role: 6 producer: 24 historical_role: 1 historical_producer: 12 timestamp: {0} latlng <latitude_e7: {1} longitude_e7: {2}> radius: {3}", new object[] { DateTime.Now.Ticks, num, num2, num3 });
+                    long latitudeE7 = (int) (this.GpsLocation.Value.Latitude * 10000000.0);
+                    long longitudeE7 = (int) (this.GpsLocation.Value.Longitude * 10000000.0);
+                    long radius = (int) (this.GpsLocation.Value.Accuracy.GetValueOrDefault() * 1000.0);
+                    plainText = string.Format("role: 6 producer: 24 historical_role: 1 historical_producer: 12 timestamp: {0} latlng <latitude_e7: {1} longitude_e7: {2}> radius: {3}", new object[] { DateTime.Now.Ticks, latitudeE7, longitudeE7, radius });
                 }
                 else
                 {
-                    str2 = string.Format("role: 4 producer: 24 historical_role: 1 historical_producer: 12 timestamp: {0} loc: '{1}'", DateTime.Now.Ticks, this.LocationDescription);
+                    plainText = string.Format("role: 4 producer: 24 historical_role: 1 historical_producer: 12 timestamp: {0} loc: '{1}'", DateTime.Now.Ticks, this.LocationDescription);
                 }
-                byte[] buffer = Encoding.UTF8.GetBytes(str2);
-                int count = buffer.Length;
-                byte[] iV = this.EncryptionInitialVector;
-                if (iV == null)
+                byte[] buffer = Encoding.UTF8.GetBytes(plainText);
+                byte[] iv = this.EncryptionInitialVector;
+                if (iv == null)
                 {
-                    iV = new byte[0x10];
-                    new RNGCryptoServiceProvider().GetBytes(iV);
+                    iv = new byte[AES_128_BLOCK_SIZE];
+                    new RNGCryptoServiceProvider().GetBytes(iv);
                 }
-                using (AesManaged managed = new AesManaged())
+                using (AesManaged aes = new AesManaged())
                 {
-                    managed.Key = AES_ENCRYPTION_KEY;
-                    managed.IV = iV;
+                    aes.Key = AES_ENCRYPTION_KEY;
+                    aes.IV = iv;
                     using (MemoryStream stream = new MemoryStream())
                     {
-                        stream.Write(iV, 0, iV.Length);
-                        using (CryptoStream stream2 = new CryptoStream(stream, managed.CreateEncryptor(), CryptoStreamMode.Write))
+                        stream.Write(iv, 0, iv.Length);
+                        using (CryptoStream cryptoStream = new CryptoStream(stream, aes.CreateEncryptor(), CryptoStreamMode.Write))
                         {
-                            stream2.Write(buffer, 0, count);
-                            stream2.Flush();
+                            cryptoStream.Write(buffer, 0, buffer.Length);
+                            cryptoStream.Flush();
                         }
-                        str3 = Convert.ToBase64String(stream.ToArray()).Replace('+', '-').Replace('/', '_');
+                        return Convert.ToBase64String(stream.ToArray()).Replace('+', '-').Replace('/', '_');
                     }
                 }
-                return str3;
             }
 
             private static string ConvertObjectToJson(object obj, Dictionary<string, object> additionalParameters = null)
@@ -953,8 +936,8 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                 return ("{" + string.Join(",", obj.GetType().GetProperties().Select(f => new { Name = f.Name, Value = f.GetValue(obj, new object[0]) }).Union((additionalParameters ?? new Dictionary<string, object>()).Select(f => new { Name = f.Key, Value = f.Value })).Where(f => f.Value != null).Select(f => {
                     if (f.Value is string[])
                     {
-                        string[] strArray = (string[])f.Value;
-                        return string.Format("{0}:[{1}]", f.Name, string.Join(",", strArray.Select<string, string>(v => ("\"" + v.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")).ToArray<string>()));
+                        string[] values = (string[])f.Value;
+                        return string.Format("{0}:[{1}]", f.Name, string.Join(",", values.Select<string, string>(v => ("\"" + v.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")).ToArray<string>()));
                     }
                     if (f.Value is string)
                     {
@@ -970,17 +953,17 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
 
             public void HandleCommand(string uri)
             {
-                Dictionary<string, string> dictionary;
+                Dictionary<string, string> parameters;
                 if (this._Dead)
                 {
                     return;
                 }
                 try
                 {
-                    Uri uri2 = new Uri(uri);
-                    if (uri2.Query.Length > 1)
+                    Uri commandUri = new Uri(uri);
+                    if (commandUri.Query.Length > 1)
                     {
-                        dictionary = (from f in uri2.Query.Substring(1).Split(new char[] { '&' })
+                        parameters = (from f in commandUri.Query.Substring(1).Split(new char[] { '&' })
                             where f.Length > 0
                             select f).ToDictionary(delegate (string a) {
                             return Uri.UnescapeDataString(a.Contains<char>('=') ? a.Substring(0, a.IndexOf('=')) : a).Replace('+', ' ');
@@ -990,59 +973,59 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                     }
                     else
                     {
-                        dictionary = new Dictionary<string, string>();
+                        parameters = new Dictionary<string, string>();
                     }
-                    if ((uri2.Scheme == "gmsg") && (uri2.Host == "mobileads.google.com"))
+                    if ((commandUri.Scheme == "gmsg") && (commandUri.Host == "mobileads.google.com"))
                     {
-                        switch (uri2.AbsolutePath)
+                        switch (commandUri.AbsolutePath)
                         {
                             case "/invalidRequest":
                             case "/unableToServe":
-                                this._AdBase.ReportError(this, new AdException(ErrorCode.InvalidRequest, dictionary.ContainsKey("errors") ? dictionary["errors"] : (dictionary.ContainsKey("message") ? dictionary["message"] : (dictionary.ContainsKey("description") ? dictionary["description"] : "Unexpected Error"))));
+                                this._AdBase.ReportError(this, new AdException(ErrorCode.InvalidRequest, parameters.ContainsKey("errors") ? parameters["errors"] : (parameters.ContainsKey("message") ? parameters["message"] : (parameters.ContainsKey("description") ? parameters["description"] : "Unexpected Error"))));
                                 this._AdBase.Disable(this);
                                 break;
 
                             case "/script":
-                                this._AdBase.RunScripts(this, false, dictionary["m"], new string[0]);
+                                this._AdBase.RunScripts(this, false, parameters["m"], new string[0]);
                                 break;
 
                             case "/click":
                             case "/httpTrack":
-                                DownloadHelper.DownloadUrl(dictionary["u"], false);
+                                DownloadHelper.DownloadUrl(parameters["u"], false);
                                 break;
 
                             case "/cache":
-                                ResourceManager.SetResource(dictionary["n"], new Uri(dictionary["u"]), TimeSpan.Parse(dictionary["t"]), false, null);
+                                ResourceManager.SetResource(parameters["n"], new Uri(parameters["u"]), TimeSpan.Parse(parameters["t"]), false, null);
                                 break;
 
                             case "/adLoaded":
                                 this._AdBase.ShowControl(this);
-                                Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.ClearStatistics();
-                                Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.BannerAdRequest = new DateTime?(this._WorkStarted);
-                                Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.BannerAdLoaded = new DateTime?(DateTime.Now);
+                                StatisticsCache.ClearStatistics();
+                                StatisticsCache.BannerAdRequest = this._WorkStarted;
+                                StatisticsCache.BannerAdLoaded = DateTime.Now;
                                 break;
 
                             case "/loadAdURL":
-                                this._BaseUrl = dictionary["url"];
-                                if (dictionary.ContainsKey("ai"))
+                                this._BaseUrl = parameters["url"];
+                                if (parameters.ContainsKey("ai"))
                                 {
-                                    Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.PriorClickString = dictionary["ai"];
+                                    StatisticsCache.PriorClickString = parameters["ai"];
                                 }
                                 DownloadHelper.DownloadUrl(this._BaseUrl, false, delegate (System.Net.HttpWebResponse Response, Dictionary<string, string> Headers) {
                                     if (Response != null && Response.StatusCode == HttpStatusCode.OK)
                                     {
                                         byte[] buffer = new byte[0x1000];
-                                        Stream stream = new MemoryStream();
-                                        using (Stream stream2 = Response.GetResponseStream())
+                                        Stream content = new MemoryStream();
+                                        using (Stream responseStream = Response.GetResponseStream())
                                         {
                                             int count;
-                                            while ((count = stream2.Read(buffer, 0, buffer.Length)) > 0)
+                                            while ((count = responseStream.Read(buffer, 0, buffer.Length)) > 0)
                                             {
-                                                stream.Write(buffer, 0, count);
+                                                content.Write(buffer, 0, count);
                                             }
                                         }
-                                        stream.Seek(0L, SeekOrigin.Begin);
-                                        using (StreamReader reader = new StreamReader(stream))
+                                        content.Seek(0L, SeekOrigin.Begin);
+                                        using (StreamReader reader = new StreamReader(content))
                                         {
                                             string html = reader.ReadToEnd();
                                             if (html.Trim().Length == 0)
@@ -1068,28 +1051,28 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                                 break;
 
                             case "/open":
-                                Google.SolsaRo.Ads.WindowsPhone7.Support.StatisticsCache.BannerAdClick = new DateTime?(DateTime.Now);
+                                StatisticsCache.BannerAdClick = DateTime.Now;
                                 this._AdBase.Dispatcher.BeginInvoke(delegate {
-                                    switch (dictionary["a"])
+                                    switch (parameters["a"])
                                     {
                                         case "app":
                                             this._AdBase.InvokeAdLeavingApplication();
-                                            if (dictionary.ContainsKey("q"))
+                                            if (parameters.ContainsKey("q"))
                                             {
-                                                new MarketplaceSearchTask { SearchTerms = dictionary["q"], ContentType = MarketplaceContentType.Applications }.Show();
+                                                new MarketplaceSearchTask { SearchTerms = parameters["q"], ContentType = MarketplaceContentType.Applications }.Show();
                                                 return;
                                             }
-                                            new MarketplaceDetailTask { ContentIdentifier = dictionary["u"], ContentType = MarketplaceContentType.Applications }.Show();
+                                            new MarketplaceDetailTask { ContentIdentifier = parameters["u"], ContentType = MarketplaceContentType.Applications }.Show();
                                             return;
 
                                         case "music":
                                             this._AdBase.InvokeAdLeavingApplication();
-                                            if (dictionary.ContainsKey("q"))
+                                            if (parameters.ContainsKey("q"))
                                             {
-                                                new MarketplaceSearchTask { SearchTerms = dictionary["q"], ContentType = MarketplaceContentType.Music }.Show();
+                                                new MarketplaceSearchTask { SearchTerms = parameters["q"], ContentType = MarketplaceContentType.Music }.Show();
                                                 return;
                                             }
-                                            new MarketplaceDetailTask { ContentIdentifier = dictionary["u"], ContentType = MarketplaceContentType.Music }.Show();
+                                            new MarketplaceDetailTask { ContentIdentifier = parameters["u"], ContentType = MarketplaceContentType.Music }.Show();
                                             return;
 
                                         case "review":
@@ -1099,31 +1082,31 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
 
                                         case "call":
                                             this._AdBase.InvokeAdLeavingApplication();
-                                            new PhoneCallTask { PhoneNumber = dictionary["num"], DisplayName = dictionary["name"] }.Show();
+                                            new PhoneCallTask { PhoneNumber = parameters["num"], DisplayName = parameters["name"] }.Show();
                                             return;
 
                                         case "browser":
                                             this._AdBase.InvokeAdPresentingScreen();
-                                            if (dictionary["u"].StartsWith("gmsg://"))
+                                            if (parameters["u"].StartsWith("gmsg://"))
                                             {
-                                                this.HandleCommand(dictionary["u"]);
+                                                this.HandleCommand(parameters["u"]);
                                                 return;
                                             }
-                                            if (dictionary["u"].StartsWith("http") || dictionary["u"].StartsWith("local://"))
+                                            if (parameters["u"].StartsWith("http") || parameters["u"].StartsWith("local://"))
                                             {
                                                 InAppBrowser.ToolbarType type = InAppBrowser.ToolbarType.Native;
-                                                if (dictionary.ContainsKey("m"))
+                                                if (parameters.ContainsKey("m"))
                                                 {
-                                                    if (dictionary["m"] == "none")
+                                                    if (parameters["m"] == "none")
                                                     {
                                                         type = InAppBrowser.ToolbarType.None;
                                                     }
-                                                    if (dictionary["m"] == "html")
+                                                    if (parameters["m"] == "html")
                                                     {
                                                         type = InAppBrowser.ToolbarType.HTML;
                                                     }
                                                 }
-                                                InAppBrowser.ShowInAppBrowser(Helper.GetNavigationService(this._AdBase), dictionary["u"], type);
+                                                InAppBrowser.ShowInAppBrowser(Helper.GetNavigationService(this._AdBase), parameters["u"], type);
                                                 return;
                                             }
                                             goto case "externalbrowser";
@@ -1131,12 +1114,12 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                                         case "externalbrowser":
                                             {
                                                 this._AdBase.InvokeAdLeavingApplication();
-                                                string str2 = dictionary["u"];
-                                                if (str2.StartsWith("/"))
+                                                string url = parameters["u"];
+                                                if (url.StartsWith("/"))
                                                 {
-                                                    str2 = new Uri(this._BaseUrl).GetComponents(UriComponents.Scheme | UriComponents.Host | UriComponents.Port, UriFormat.Unescaped) + str2;
+                                                    url = new Uri(this._BaseUrl).GetComponents(UriComponents.Scheme | UriComponents.Host | UriComponents.Port, UriFormat.Unescaped) + url;
                                                 }
-                                                new WebBrowserTask { URL = HttpUtility.UrlEncode(str2) }.Show();
+                                                new WebBrowserTask { URL = HttpUtility.UrlEncode(url) }.Show();
                                                 return;
                                             }
                                     }
@@ -1148,7 +1131,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                                 break;
 
                             case "/report":
-                                Diagnostics.Report(new int?(this._AdBase._Instance), dictionary["message"]);
+                                Diagnostics.Report(this._AdBase._Instance, parameters["message"]);
                                 break;
                         }
                     }
