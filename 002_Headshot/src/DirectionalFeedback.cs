@@ -119,7 +119,7 @@ namespace Headshot
 
                 DirectionSounds[(int)Feedback.CENTER].Play(1f, 0.2f, 0f);
 
-                _audioFeedbackTimer.Interval = TimeSpan.FromMilliseconds(2000);
+                _audioFeedbackTimer.Interval = TimeSpan.FromMilliseconds(DEFAULT_INTERVAL);
             }
             else if (_currentFeedback != Feedback.CANTSEE)
             {
@@ -211,7 +211,7 @@ namespace Headshot
                 }
                 else
                 {
-                    _audioFeedbackTimer.Interval = TimeSpan.FromMilliseconds(2000);
+                    _audioFeedbackTimer.Interval = TimeSpan.FromMilliseconds(DEFAULT_INTERVAL);
                 }
             }
             // The timer is started only when idle, so new frames do not keep pushing back a

@@ -28,7 +28,7 @@ namespace Headshot
     public partial class MainPage : PhoneApplicationPage
     {
         private readonly DirectionalFeedback _directionalFeedback = DirectionalFeedback.GetInstance();
-        private readonly OpenCVFaceDetect _OCVfaceDecetcor = new OpenCVFaceDetect();
+        private readonly OpenCVFaceDetect _faceDetector = new OpenCVFaceDetect();
 
         /// <summary>
         /// Frames are shrunk by this factor in each dimension before detection, and face
@@ -85,7 +85,7 @@ namespace Headshot
             cameraViewer.PhotoOnPress = true;
             // Returning from the picture view starts a new round: the detector state is cleared
             // and spoken feedback is enabled again.
-            _OCVfaceDecetcor.Reset();
+            _faceDetector.Reset();
             _noMoreFeedback = false;
 
             base.OnNavigatedTo(e);
@@ -142,7 +142,7 @@ namespace Headshot
         /// </summary>
         private void NewCameraFrame(object sender, CameraFrameEventArgs cameraFrameEventArgs)
         {
-            if (_OCVfaceDecetcor == null)
+            if (_faceDetector == null)
             {
                 if (!_detectErrorMessageShown)
                 {
@@ -198,17 +198,17 @@ namespace Headshot
                 case PageOrientation.Portrait:
                 case PageOrientation.PortraitUp:
                 case PageOrientation.PortraitDown:
-                    faces = _OCVfaceDecetcor.FindFaces(Utils.HorizontalToVertical(_pixelDataGray,
+                    faces = _faceDetector.FindFaces(Utils.HorizontalToVertical(_pixelDataGray,
                         targetWidth, targetHeight),
                         targetHeight, targetWidth, true, _multipleFaces);
                     break;
                 case PageOrientation.LandscapeRight:
-                    faces = _OCVfaceDecetcor.FindFaces(Utils.FlipAlongHorizontal(_pixelDataGray,
+                    faces = _faceDetector.FindFaces(Utils.FlipAlongHorizontal(_pixelDataGray,
                         targetWidth, targetHeight),
                         targetWidth, targetHeight, true, _multipleFaces);
                     break;
                 default:
-                    faces = _OCVfaceDecetcor.FindFaces(_pixelDataGray, targetWidth, targetHeight, true, _multipleFaces);
+                    faces = _faceDetector.FindFaces(_pixelDataGray, targetWidth, targetHeight, true, _multipleFaces);
                     break;
             }
 
@@ -337,7 +337,7 @@ namespace Headshot
         {
             try
             {
-                GeneralTransform gt = sight1.TransformToVisual(this as UIElement);
+                GeneralTransform gt = sight1.TransformToVisual(this);
                 _goalLocation = gt.Transform(new Point(0, 0));
                 _goalLocation.X += sight1.ActualWidth / 2;
                 _goalLocation.Y += sight1.ActualHeight / 2;

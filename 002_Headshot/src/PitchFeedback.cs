@@ -52,7 +52,7 @@ namespace Headshot
 			// 1.
 			float pitch = (float)(distance / maxDistance);
 			
-			m_pitch = -1* (float)(pitch);
+			m_pitch = -1 * pitch;
 			// The ratio steps in quarters. For example 0.6 gives (60/25)*250+10 = 510 ms, 0 gives
 			// 10 ms and 1 gives 1010 ms.
 			AudioFeedbackTimer.Interval = TimeSpan.FromMilliseconds(((int)(pitch * 100) / 25) * 250 + 10);

@@ -97,7 +97,7 @@ namespace Headshot.Pages
             System.Windows.Size resolution = m_app.Camera.Resolution;
             // The bitmap takes the camera's current resolution, so the saved JPEG has those
             // dimensions.
-            bmp = new WriteableBitmap((int)resolution.Width, (int)m_app.Camera.Resolution.Height);
+            bmp = new WriteableBitmap((int)resolution.Width, (int)resolution.Height);
 
 
 
