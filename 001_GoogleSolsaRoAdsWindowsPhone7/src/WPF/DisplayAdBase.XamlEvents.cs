@@ -33,7 +33,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
                     case XamlActions.ActionType.Script:
                         if (message.StartsWith("gmsg://"))
                         {
-                            this.RunXamlAction(message);
+                            CommandHandler.HandleCommand(this._CurrentWorkflow, message);
                         }
                         else
                         {
