@@ -933,15 +933,16 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.WPF
 
             private static string ConvertObjectToJson(object obj, Dictionary<string, object> additionalParameters = null)
             {
+                Func<string, string> quote = v => "\"" + v.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
                 return ("{" + string.Join(",", obj.GetType().GetProperties().Select(f => new { Name = f.Name, Value = f.GetValue(obj, new object[0]) }).Union((additionalParameters ?? new Dictionary<string, object>()).Select(f => new { Name = f.Key, Value = f.Value })).Where(f => f.Value != null).Select(f => {
                     if (f.Value is string[])
                     {
                         string[] values = (string[])f.Value;
-                        return string.Format("{0}:[{1}]", f.Name, string.Join(",", values.Select<string, string>(v => ("\"" + v.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")).ToArray<string>()));
+                        return string.Format("{0}:[{1}]", f.Name, string.Join(",", values.Select<string, string>(quote).ToArray<string>()));
                     }
                     if (f.Value is string)
                     {
-                        return string.Format("{0}:\"{1}\"", f.Name, ((string) f.Value).Replace("\\", "\\\\").Replace("\"", "\\\""));
+                        return string.Format("{0}:{1}", f.Name, quote((string) f.Value));
                     }
                     if (!(f.Value is TimeSpan || f.Value is TimeSpan?))
                     {
