@@ -103,7 +103,7 @@ namespace Google.SolsaRo.Ads.WindowsPhone7.Support
                 {
                     // The handler has already returned by this point. It must finish with the
                     // response inside the callback, because the response is disposed here.
-                    if (Response != null) ((IDisposable)Response).Dispose();
+                    ((IDisposable)Response).Dispose();
                 }
             }, null);
         }
